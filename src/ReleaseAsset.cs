@@ -1,0 +1,10 @@
+using System;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace ObriTro {
+    /// <summary>
+    /// A release entry: download link, expected hash and version text.
+    /// </summary>
+    sealed class ReleaseAsset { public string Url, Hash, Version; }
+}

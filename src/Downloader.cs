@@ -43,17 +43,17 @@ namespace ObriTro
                     log(line);
                     if (line.StartsWith("ELNETRA_TITLE:"))
                     {
-                        try { r.Title = "" + Json.Parse(line.Substring(11)); }
-                        catch { r.Title = line.Substring(11); }
+                        try { r.Title = "" + Json.Parse(line.Substring(14)); }
+                        catch { r.Title = line.Substring(14); }
                         progress(new DownloadProgress { Title = r.Title, Stage = "Analizando calidad y formato" });
                     }
                     else if (line.StartsWith("ELNETRA_FILE:"))
                     {
-                        try { r.File = "" + Json.Parse(line.Substring(10)); } catch { }
+                        try { r.File = "" + Json.Parse(line.Substring(13)); } catch { }
                     }
                     else if (line.StartsWith("ELNETRA_PROGRESS:"))
                     {
-                        string[] p = line.Substring(14).Split('|');
+                        string[] p = line.Substring(17).Split('|');
                         // Lines with fewer than six fields are ignored rather than shown as
                         // partial progress.
                         if (p.Length >= 6)

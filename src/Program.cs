@@ -20,7 +20,8 @@ namespace ObriTro {
                     return;
                 }
                 bool created;
-                string user = WindowsIdentity.GetCurrent().User.Value;
+                // Where the runtime can't give the SID (Mono), the user name stands in for it.
+                string user; try { user = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { user = Environment.UserName; }
                 // The mutex name carries the user SID under the Local namespace, so each user in
                 // each session gets one open copy and other users are not blocked.
                 using (Mutex single = new Mutex(true, "Local\\ObriTroDownloader_" + user, out created)) {

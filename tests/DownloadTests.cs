@@ -7,9 +7,10 @@ using System.Threading.Tasks;
 using Xunit;
 
 namespace ObriTro.Tests {
-    public class DownloadTests {
+    public class DownloadTests : IDisposable {
         readonly string folder = Path.Combine(Path.GetTempPath(), "elnetra-videos-" + Guid.NewGuid().ToString("N"));
         public DownloadTests() { Stubs.PlaceTools(); Directory.CreateDirectory(folder); }
+        public void Dispose() { Directory.Delete(folder, true); }
 
         Task<DownloadResult> Run(string url, int mode, int height, List<DownloadProgress> seen, CancellationToken ct) {
             return Downloader.Run(new Uri(url), folder, mode, height, p => { lock (seen) seen.Add(p); }, line => { }, ct);

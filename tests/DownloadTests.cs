@@ -45,6 +45,14 @@ namespace ObriTro.Tests {
         }
 
         [Fact]
+        public async Task CancelledBeforeStartLaunchesNothing() {
+            bool output = false;
+            var cancelled = new CancellationToken(true);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Runner.Run(Path.Combine(Program.Tools, "yt-dlp.exe"), new[] { "--version" }, line => output = true, cancelled));
+            Assert.False(output);
+        }
+
+        [Fact]
         public async Task CancelEndsTheWholeProcessTree() {
             using (var cts = new CancellationTokenSource()) {
                 var seen = new List<DownloadProgress>();

@@ -20,10 +20,10 @@ namespace ObriTro {
                     return;
                 }
                 bool created;
-                // Where the runtime can't give the SID (Mono), the user name stands in for it.
                 string user; try { user = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { user = Environment.UserName; }
-                // The mutex name carries the user SID under the Local namespace, so each user in
-                // each session gets one open copy and other users are not blocked.
+                // The mutex name carries the user SID (the user name where the runtime can't give it)
+                // under the Local namespace, so each user in each session gets one open copy and other
+                // users are not blocked.
                 using (Mutex single = new Mutex(true, "Local\\ObriTroDownloader_" + user, out created)) {
                     // created is false when another process already owns the mutex; this copy then
                     // exits without showing a form.

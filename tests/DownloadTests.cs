@@ -55,7 +55,6 @@ namespace ObriTro.Tests {
         [Fact]
         public async Task CancelEndsTheWholeProcessTree() {
             using (var cts = new CancellationTokenSource()) {
-                var seen = new List<DownloadProgress>();
                 Task<DownloadResult> run = Downloader.Run(new Uri("https://youtu.be/abcdef"), folder, 1, 0, p => { if (p.Percent >= 0) cts.Cancel(); }, line => { }, cts.Token);
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
             }

@@ -29,17 +29,24 @@ static int stat_of(pid_t pid, pid_t *ppid, unsigned long long *start) {
     *ppid = pp; *start = st; return 1;
 }
 
+/* Lists the children of PARENT with their start times; returns how many were found. */
+static int children(pid_t parent, pid_t *found, unsigned long long *starts, int max) {
+    int count = 0; pid_t pp; unsigned long long st;
+    DIR *d = opendir("/proc"); if (!d) return 0;
+    struct dirent *e;
+    while ((e = readdir(d)) && count < max) {
+        pid_t c = (pid_t)atoi(e->d_name);
+        if (c > 0 && stat_of(c, &pp, &st) && pp == parent) { found[count] = c; starts[count++] = st; }
+    }
+    closedir(d); return count;
+}
+
 /* Stops PID, then each of its children in turn, so none can fork away before all are killed. */
 static void stop_tree(pid_t pid, pid_t *all, int *count, int max) {
     if (*count >= max || kill(pid, SIGSTOP) != 0) return;
     all[(*count)++] = pid;
-    DIR *d = opendir("/proc"); if (!d) return;
-    struct dirent *e; pid_t pp; unsigned long long st;
-    while ((e = readdir(d))) {
-        pid_t c = (pid_t)atoi(e->d_name);
-        if (c > 0 && stat_of(c, &pp, &st) && pp == pid) stop_tree(c, all, count, max);
-    }
-    closedir(d);
+    pid_t kids[256]; unsigned long long starts[256];
+    for (int i = 0, n = children(pid, kids, starts, 256); i < n; i++) stop_tree(kids[i], all, count, max);
 }
 
 static void end_job(job *j) {
@@ -65,14 +72,9 @@ int SetInformationJobObject(void *h, int info, const void *data, unsigned length
 int AssignProcessToJobObject(void *h, void *process) {
     (void)process;
     if (!mine(h) || ((job *)h)->count >= MAX_PIDS) return 0;
-    pid_t self = getpid(), best = 0, pp; unsigned long long newest = 0, st;
-    DIR *d = opendir("/proc"); if (!d) return 0;
-    struct dirent *e;
-    while ((e = readdir(d))) {
-        pid_t c = (pid_t)atoi(e->d_name);
-        if (c > 0 && stat_of(c, &pp, &st) && pp == self && (st > newest || (st == newest && c > best))) { newest = st; best = c; }
-    }
-    closedir(d);
+    pid_t kids[256], best = 0; unsigned long long starts[256], newest = 0;
+    for (int i = 0, n = children(getpid(), kids, starts, 256); i < n; i++)
+        if (starts[i] > newest || (starts[i] == newest && kids[i] > best)) { newest = starts[i]; best = kids[i]; }
     if (!best) return 0;
     job *j = h; j->pids[j->count++] = best; return 1;
 }

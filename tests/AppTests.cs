@@ -18,8 +18,8 @@ namespace ObriTro.Tests {
         [Fact]
         public void SelfTestPassesHeadless() {
             string data = Path.Combine(Path.GetTempPath(), "elnetra-selftest-" + Guid.NewGuid().ToString("N"));
-            // About one run in a hundred, a bridge check's request fails inside Mono's HttpWebRequest
-            // ("Error writing headers"), so a failed run gets one retry.
+            // Two or three runs in a hundred, Mono's HttpWebRequest aborts the preflight check's
+            // OPTIONS request ("Error writing headers"), so a failed run gets one retry.
             Assert.Equal(0, SelfTest(data) == 0 ? 0 : SelfTest(data));
             string[] lines = File.ReadAllLines(Path.Combine(data, "ELNETRA", "VideoDownloader", "registros", "autopruebas.txt"));
             Assert.NotEmpty(lines);

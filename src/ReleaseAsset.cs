@@ -1,7 +1,3 @@
-using System;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 namespace ObriTro {
     /// <summary>
     /// A release entry: download link, expected hash and version text.

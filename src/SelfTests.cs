@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using ObriTro;
 namespace ObriTro{
  /// <summary>
  /// Runs every check even after a failure, so the log always lists the full set; the process exit

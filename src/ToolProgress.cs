@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-
 namespace ObriTro {
     /// <summary>
     /// One progress update: message text and a percent value.

@@ -34,7 +34,7 @@ namespace ObriTro
             Build(); LoadSettings();
             FormClosed+=delegate{if(webBridge!=null)webBridge.Dispose();};
             engine.Text=ToolInstaller.Ready ? "Componentes disponibles · listos para comprobar" : "Primera descarga: preparación automática de componentes";
-            FormClosing+=Closing;
+            FormClosing+=HandleClosing;
             heartbeat=new System.Windows.Forms.Timer{Interval=1000}; heartbeat.Tick+=delegate{
                 if(!busy) return; int idle=(int)(DateTime.UtcNow-lastSignal).TotalSeconds; string elapsed=(DateTime.UtcNow-started).ToString(@"hh\:mm\:ss");
                 status.Text=idle>=25 ? "En proceso · "+elapsed+" · Sin nuevos datos hace "+idle+" s. Puedes cancelar." : "En proceso · "+elapsed+" · "+(activeIndex>=0?"Enlace "+(activeIndex+1)+" de "+activeUrls.Count:"Preparación");
@@ -246,7 +246,7 @@ namespace ObriTro
             }catch{}
         }
         void SaveSettings(){try{string target=Path.Combine(Program.Root,ConfigName),tmp=target+".new";File.WriteAllText(tmp,Json.Write(new{folder=folder.Text,format=format.SelectedIndex,quality=quality.SelectedIndex,nightly=nightly.Checked}),Encoding.UTF8);if(File.Exists(target))File.Replace(tmp,target,null);else File.Move(tmp,target);}catch{}}
-        void Closing(object sender,FormClosingEventArgs e){if(!busy){SaveSettings();heartbeat.Stop();}else{e.Cancel=true;if(!closeAfter&&MessageBox.Show(this,"Hay una operación activa. ¿Cancelarla y cerrar? Los archivos terminados se conservarán.","Cerrar ELNETRA",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){closeAfter=true;RequestCancel();}}}
+        void HandleClosing(object sender,FormClosingEventArgs e){if(!busy){SaveSettings();heartbeat.Stop();}else{e.Cancel=true;if(!closeAfter&&MessageBox.Show(this,"Hay una operación activa. ¿Cancelarla y cerrar? Los archivos terminados se conservarán.","Cerrar ELNETRA",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){closeAfter=true;RequestCancel();}}}
 
         LoopbackBridge webBridge; bool webPending;
         void ShowWebPairing()

@@ -165,7 +165,7 @@ namespace ObriTro
             selectedFolder=folder.Text;
             try{Directory.CreateDirectory(selectedFolder);string probe=Path.Combine(selectedFolder,".elnetra-prueba-"+Guid.NewGuid().ToString("N"));using(FileStream f=File.Create(probe)){}File.Delete(probe);}
             catch(Exception e){MessageBox.Show(this,"No se puede escribir en esa carpeta.\n\n"+e.Message,"Cambia la carpeta");return;}
-            int format=this.format.SelectedIndex;int[] maxHeights={1080,720,480,0};int maxHeight=maxHeights[quality.SelectedIndex];bool useNightly=nightly.Checked;SaveSettings();
+            int mode=format.SelectedIndex;int[] maxHeights={1080,720,480,0};int maxHeight=maxHeights[quality.SelectedIndex];bool useNightly=nightly.Checked;SaveSettings();
             activeUrls=urls;failedUrls.Clear();activeIndex=-1;grid.Rows.Clear();foreach(Uri u in urls)grid.Rows.Add(Logic.Platform(u),u.AbsoluteUri,"En cola","");
             cts=new CancellationTokenSource();NewLog();SetBusy(true);int ok=0,bad=0;
             bool canceled=false;
@@ -176,7 +176,7 @@ namespace ObriTro
                     grid.Rows[row].Cells[2].Value="Analizando";grid.ClearSelection();grid.Rows[row].Selected=true;
                     SetProgress("Conectando con "+Logic.Platform(urls[i]),-1,"Leyendo información pública del video");currentTitle.Text=urls[i].AbsoluteUri;
                     DownloadResult result;
-                    try{result=await Downloader.Run(urls[i],selectedFolder,format,maxHeight,delegate(DownloadProgress p){UI(delegate{if(!busy||row!=activeIndex)return;SetProgress(p.Stage,p.Percent,p.Detail);if(!string.IsNullOrEmpty(p.Title)){currentTitle.Text=p.Title;grid.Rows[row].Cells[1].Value=p.Title;}grid.Rows[row].Cells[2].Value=p.Percent>=0?p.Percent+"% (pista)":p.Stage;});},Log,cts.Token);}
+                    try{result=await Downloader.Run(urls[i],selectedFolder,mode,maxHeight,delegate(DownloadProgress p){UI(delegate{if(!busy||row!=activeIndex)return;SetProgress(p.Stage,p.Percent,p.Detail);if(!string.IsNullOrEmpty(p.Title)){currentTitle.Text=p.Title;grid.Rows[row].Cells[1].Value=p.Title;}grid.Rows[row].Cells[2].Value=p.Percent>=0?p.Percent+"% (pista)":p.Stage;});},Log,cts.Token);}
                     catch(OperationCanceledException){throw;}catch(Exception e){Log(e.ToString());result=new DownloadResult{Error=e.Message};}
                     grid.Rows[row].Tag=result;
                     if(result.Success){ok++;grid.Rows[row].Cells[2].Value="Completado";grid.Rows[row].Cells[3].Value="Mostrar";grid.Rows[row].DefaultCellStyle.ForeColor=accent;Log("Verificado: "+result.File);try{File.AppendAllText(Path.Combine(Program.Root,"historial.jsonl"),Json.Write(new{fecha=DateTime.Now.ToString("O"),titulo=result.Title,plataforma=Logic.Platform(urls[i]),archivo=result.File})+Environment.NewLine,Encoding.UTF8);}catch{}}
@@ -252,7 +252,7 @@ namespace ObriTro
         void ShowWebPairing()
         {
             try{
-                if(webBridge==null)webBridge=new LoopbackBridge(WebDispatch,delegate(string origin){return (bool)Invoke(new Func<bool>(delegate{Activate();return MessageBox.Show(this,"¿Permitir que esta página controle tus descargas?\n\n"+origin+"\n\nPodrá iniciar y cancelar descargas, ver sus títulos y solicitar abrir o elegir la carpeta. Solo se conecta a este equipo. No autorices páginas que no reconozcas.","Autorizar página de ELNETRA",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;}));},47832);
+                if(webBridge==null)webBridge=new LoopbackBridge(WebDispatch,delegate(string origin){return (bool)Invoke(new Func<bool>(delegate{Activate();return MessageBox.Show(this,"¿Permitir que esta página controle tus descargas?\n\n"+origin+"\n\nPodrá iniciar y cancelar descargas, ver sus títulos y solicitar abrir o elegir la carpeta. Solo se conecta a este equipo. No autorices páginas que no reconozcas.","Autorizar página de ELNETRA",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;}));},LoopbackBridge.Port);
                 using(Form f=new Form{Text="Conectar la web con este PC",StartPosition=FormStartPosition.CenterParent,ClientSize=new Size(650,256),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false}){
                     Label l=new Label{Left=20,Top=18,Width=610,Height=66,Text="1. Copia este código y cierra esta ventana.\n2. Pégalo en Conectar mi PC, en la web de ELNETRA.\n3. Autoriza el dominio cuando Windows te lo solicite.",ForeColor=Color.Black};
                     TextBox box=new TextBox{Left=20,Top=88,Width=610,ReadOnly=true,Text=webBridge.Token};

@@ -95,7 +95,7 @@ namespace ObriTro
                 }
             };
 
-            int exit = await ObriTro.Runner.Run(Path.Combine(Program.Tools, "yt-dlp.exe"),
+            int exit = await Runner.Run(Path.Combine(Program.Tools, "yt-dlp.exe"),
                 Logic.DownloadArgs(uri, folder, mode, height, Program.Tools), parse, ct).ConfigureAwait(false);
 
             // A nonzero exit returns before any file checks, so Error comes only from the
@@ -109,7 +109,7 @@ namespace ObriTro
             // The reported path must be non-empty, inside the target folder, exist and be
             // non-empty before probing. Otherwise the result fails with a generic message and
             // RawError stays empty.
-            if (string.IsNullOrEmpty(r.File) || !Logic.IsInside(r.File, folder) || !File.Exists(r.File) || new System.IO.FileInfo(r.File).Length <= 0)
+            if (string.IsNullOrEmpty(r.File) || !Logic.IsInside(r.File, folder) || !File.Exists(r.File) || new FileInfo(r.File).Length <= 0)
             {
                 r.Error = "El motor terminó sin entregar un archivo verificable. El enlace puede ser una transmisión en vivo o tener restricciones.";
                 return r;
@@ -125,7 +125,7 @@ namespace ObriTro
             });
             var probe = new StringBuilder();
             var probeGate = new object();
-            int pExit = await ObriTro.Runner.Run(Path.Combine(Program.Tools, "ffprobe.exe"),
+            int pExit = await Runner.Run(Path.Combine(Program.Tools, "ffprobe.exe"),
                 new[] { "-v", "error", "-show_entries", "stream=codec_type", "-of", "json", r.File },
                 delegate (string l)
                 {

@@ -35,7 +35,7 @@ namespace ObriTro
             this.dispatch = dispatch; this.approve = approve; Rotate();
             // Bound to loopback only, with a backlog of 8 pending connections.
             listener = new TcpListener(IPAddress.Loopback, port); listener.Start(8);
-            Task.Run(new Action(Listen));
+            Task.Run(Listen);
         }
         public void Rotate()
         {

@@ -40,7 +40,7 @@ namespace ObriTro {
 
         private async Task<ReleaseAsset> GetGitHub(string repo,string filename,CancellationToken ct) {
             IDictionary<string,object> root=(IDictionary<string,object>)Json.Parse(await GetText("https://api.github.com/repos/"+repo+"/releases/latest",ct).ConfigureAwait(false));
-            List<IDictionary<string,object>> assets=((System.Collections.IEnumerable)root["assets"]).Cast<object>().Select(x=>(IDictionary<string,object>)x).ToList();
+            List<IDictionary<string,object>> assets=((System.Collections.IEnumerable)root["assets"]).Cast<IDictionary<string,object>>().ToList();
             IDictionary<string,object> asset=assets.FirstOrDefault(x=>Json.Str(x,"name")==filename);
             if(asset==null) throw new IOException("El proveedor cambió el paquete "+filename+". Se necesita revisar el instalador.");
             string digest=Json.Str(asset,"digest"); string hash=null;
@@ -68,7 +68,7 @@ namespace ObriTro {
         private async Task Download(string url,string dest,string hash,string label,CancellationToken ct) {
             Show(label,-1);
             using (HttpResponseMessage res=await http.GetAsync(url,HttpCompletionOption.ResponseHeadersRead,ct).ConfigureAwait(false)) {
-                res.EnsureSuccessStatusCode(); var len = res.Content.Headers.ContentLength ?? -1; long total = len;
+                res.EnsureSuccessStatusCode(); long total = res.Content.Headers.ContentLength ?? -1;
                 using (Stream src=await res.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (FileStream outp=new FileStream(dest,FileMode.CreateNew,FileAccess.Write,FileShare.None,131072,true)) {
                     byte[] buf=new byte[131072]; long done=0; var clock=Stopwatch.StartNew();
